@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Xml;
 
-using Ciloci.Flee;
+using Flee.PublicTypes;
 //================================
 namespace TheTichDienTich
 {
@@ -29,7 +29,7 @@ namespace TheTichDienTich
         m_calContext.ParserOptions.FunctionArgumentSeparator = ';';
         m_calContext.ParserOptions.RecreateParser();
         m_calContext.Options.Checked = true;
-        m_calContext.Options.RealLiteralDataType = Ciloci.Flee.RealLiteralDataType.Decimal;
+        m_calContext.Options.RealLiteralDataType = Flee.PublicTypes.RealLiteralDataType.Decimal;
 
         m_calContext.Variables.Add("input", 0m);
       }
@@ -544,7 +544,7 @@ namespace TheTichDienTich
       context.ParserOptions.FunctionArgumentSeparator = ';';
       context.ParserOptions.RecreateParser();
       context.Options.Checked = true;
-      context.Options.RealLiteralDataType = Ciloci.Flee.RealLiteralDataType.Decimal;
+      context.Options.RealLiteralDataType = Flee.PublicTypes.RealLiteralDataType.Decimal;
       
 
       // === ĐÂY LÀ CODE HACK 2. chỉnh sửa lại các công thức đơn giản bị lỗi chia cho 0 ============
