@@ -479,7 +479,7 @@ namespace TheTichDienTich
     {
       Hinh ht = (Hinh)lbxHinh.SelectedItem;
       txtCongThuc.Text = ht.CongThuc;
-      string imgFile = @"HinhAnh\" + ht.Anh;
+      string imgFile = Path.Combine("HinhAnh", ht.Anh);
       if (System.IO.File.Exists(imgFile))
         pictureBox1.Image = Bitmap.FromFile(imgFile);
       else

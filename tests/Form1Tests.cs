@@ -74,6 +74,7 @@ public class Form1Tests
     using (var form = Start(OutputFolder))
     {
       Choose(form, "Hình chữ nhật");
+      Assert.NotNull(Get<PictureBox>(form, "pictureBox1").Image);
       Assert.Equal("10,0", Enter(form, "2,5", "4"));
       Assert.Equal("2,5*4", Get<TextBox>(form, "txtCongThuc2").Text);
       Assert.Equal("0", Enter(form, "x"));
