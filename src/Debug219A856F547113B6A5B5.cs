@@ -59,14 +59,14 @@ namespace TheTichDienTich
       for (int i = 0; i < args.Length; i++)
       {
         object arg = args[i];
-        if (arg is decimal)
+        if (!(arg is string))
         {
           // numerics
 
           if (!isReadingBasedCriteria)
-            values.Add((decimal)arg);
+            values.Add(Convert.ToDecimal(arg));
           else
-            valuesToSum.Add((decimal)arg);
+            valuesToSum.Add(Convert.ToDecimal(arg));
         }
         else
         {

@@ -115,6 +115,19 @@ public class Form1Tests
   }
 
   [Fact]
+  public void Sumif_SumsWhereTheCriterionHoldsAndGivesZeroOnABadCriterion()
+  {
+    using (var form = StartWith("SUMIF(a;b;\">1\";c;d)", "SUMIF(a;b;\">>1\";c;d)"))
+    {
+      Choose(form, "SUMIF(a;b;\">1\";c;d)");
+      Assert.Equal("4", Enter(form, "1", "2", "3", "4"));
+      Assert.Equal("SUMIF(1;2;\">1\";3;4)", Get<TextBox>(form, "txtCongThuc2").Text);
+      Choose(form, "SUMIF(a;b;\">>1\";c;d)");
+      Assert.Equal("0", Enter(form, "1", "2", "3", "4"));
+    }
+  }
+
+  [Fact]
   public void TienBangChu_ReadsAmountsInWords()
   {
     Assert.Equal("Bằng chữ: Không đồng./.", CustomFleeFunctions.TienBangChu(0));
