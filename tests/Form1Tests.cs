@@ -145,27 +145,22 @@ public class Form1Tests
     }
   }
 
-  class Grid : F1DataGridView
+  // Sends a key down to the control as the message loop would, before the control gets it.
+  static bool Press(Control control, Keys key)
   {
-    public bool Press(Keys key)
-    {
-      var msg = new Message();
-      return ProcessCmdKey(ref msg, key);
-    }
+    var msg = Message.Create(control.Handle, 0x100 /* WM_KEYDOWN */, (IntPtr)key, IntPtr.Zero);
+    return control.PreProcessMessage(ref msg);
   }
 
   [Fact]
   public void GridTakesTheNumpadDecimalKeyInATextCell()
   {
-    using (var form = new Form())
+    using (var form = Start(OutputFolder))
     {
-      var grid = new Grid();
-      grid.Columns.Add("c", "c");
-      form.Controls.Add(grid);
-      form.Show();
-      grid.CurrentCell = grid.Rows[0].Cells[0];
-      Assert.True(grid.Press(Keys.Decimal));
-      Assert.False(grid.Press(Keys.A));
+      var grid = Get<DataGridView>(form, "dataGridView1");
+      grid.CurrentCell = grid.Rows[0].Cells[1];
+      Assert.True(Press(grid, Keys.Decimal));
+      Assert.False(Press(grid, Keys.A));
     }
   }
 }
