@@ -143,7 +143,7 @@ namespace TheTichDienTich
         multiply = 10;
       else if (digits > 1)
         multiply = Convert.ToDecimal(Math.Pow(10, digits));
-      number = Math.Ceiling(number * multiply);
+      number = number < 0 ? Math.Floor(number * multiply) : Math.Ceiling(number * multiply);
       if (digits > 0)
       {
         number /= multiply;
@@ -468,7 +468,8 @@ namespace TheTichDienTich
 
       lbxHinh.DataSource = danhsach;
       lbxHinh.DisplayMember = "Ten";
-      lbxHinh.SelectedIndex = 0; 
+      if (danhsach.Count > 0)
+        lbxHinh.SelectedIndex = 0; 
     }
     #endregion
     //================================
@@ -480,10 +481,13 @@ namespace TheTichDienTich
       Hinh ht = (Hinh)lbxHinh.SelectedItem;
       txtCongThuc.Text = ht.CongThuc;
       string imgFile = Path.Combine("HinhAnh", ht.Anh);
+      Image oldImage = pictureBox1.Image;
       if (System.IO.File.Exists(imgFile))
         pictureBox1.Image = Bitmap.FromFile(imgFile);
       else
         pictureBox1.Image = null;
+      if (oldImage != null)
+        oldImage.Dispose();
 
       List<CongThucVar> varList = new List<CongThucVar>();
       // tìm biến số trong công thức  (bắt đầu là chữ, có thể theo sau bởi số)
@@ -522,6 +526,8 @@ namespace TheTichDienTich
     private void Calcualte()
     {
       List<CongThucVar> varList = (List<CongThucVar>)dataGridView1.DataSource;
+      if (varList == null)
+        return;
       string congthuc = txtCongThuc.Text;
 
       // Thay thế biến số bằng số
@@ -696,7 +702,8 @@ namespace TheTichDienTich
         char c = formula[i];
         if (!char.IsWhiteSpace(c))
         {
-          if (isCheckingChar && !char.IsLetter(c))
+          // A '(' after a name opens a function call's arguments, which belong to the item too.
+          if ((isCheckingChar && !char.IsLetter(c)) || c == '(')
           {
             isBracket = c == '(';
           }
