@@ -512,7 +512,7 @@ namespace TheTichDienTich
         }
       }
       dataGridView1.DataSource = varList;
-      Calcualte();
+      Calculate();
     }
     //--------------------------------
     // Cập nhập kết quả vào txtResult
@@ -520,10 +520,10 @@ namespace TheTichDienTich
     {
       // Index -1 means a header cell, which holds no value to recalculate.
       if (e.RowIndex > -1 && e.ColumnIndex > -1)
-        Calcualte();
+        Calculate();
     }
     //--------------------------------
-    private void Calcualte()
+    private void Calculate()
     {
       List<CongThucVar> varList = (List<CongThucVar>)dataGridView1.DataSource;
       if (varList == null)
@@ -559,18 +559,18 @@ namespace TheTichDienTich
       {
         // 2) CÔNG THỨC: PHÉP CHIA CHO SỐ 0 ===============
         Regex regDivisionByZero = new Regex(@"\b(?<!,)\d+([\)\s]*/)", RegexOptions.IgnoreCase);
-        Match matchDvisionByZero = regDivisionByZero.Match(congthuc);
+        Match matchDivisionByZero = regDivisionByZero.Match(congthuc);
 
-        while (matchDvisionByZero.Success)
+        while (matchDivisionByZero.Success)
         {
-          Group grp = matchDvisionByZero.Groups[1];
+          Group grp = matchDivisionByZero.Groups[1];
           // chia cho số 0 là sai nên sửa lại thay bằng ,0
           // hoạt động được là do những exception của regex "\b(?<!,)\d+([\)\s]*/)" đã bị loại trừ
           string insert = ",0"; 
           congthuc = congthuc.Insert(grp.Index, insert);
           // Nếu ko làm thế này thì một số trường hợp Regex sẽ khớp đến phép tính vừa đc thay đổi
           int newStartIndex = grp.Index + insert.Length;
-          matchDvisionByZero = regDivisionByZero.Match(congthuc, newStartIndex);
+          matchDivisionByZero = regDivisionByZero.Match(congthuc, newStartIndex);
         }
       }
       // =============================================================================
@@ -740,7 +740,7 @@ namespace TheTichDienTich
     #region control event
     private void numPrecision_ValueChanged(object sender, EventArgs e)
     {
-      Calcualte();
+      Calculate();
     }
 
     private void linkLabel1_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
