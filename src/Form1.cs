@@ -281,11 +281,11 @@ namespace TheTichDienTich
         return "";
       }
       so_chu[5] = (int)(so / 1000000000000000);
-      so = so - long.Parse(so_chu[5].ToString()) * 1000000000000000;
+      so = so - (long)so_chu[5] * 1000000000000000;
       so_chu[4] = (int)(so / 1000000000000);
-      so = so - long.Parse(so_chu[4].ToString()) * 1000000000000;
+      so = so - (long)so_chu[4] * 1000000000000;
       so_chu[3] = (int)(so / 1000000000);
-      so = so - long.Parse(so_chu[3].ToString()) * 1000000000;
+      so = so - (long)so_chu[3] * 1000000000;
       so_chu[2] = (int)(so / 1000000);
       so_chu[1] = (int)((so % 1000000) / 1000);
       so_chu[0] = (int)(so % 1000);
@@ -335,8 +335,8 @@ namespace TheTichDienTich
     {
       int tram, chuc, donvi;
       string KetQuaLocal = "";
-      tram = (int)(baso / 100);
-      chuc = (int)((baso % 100) / 10);
+      tram = baso / 100;
+      chuc = (baso % 100) / 10;
       donvi = baso % 10;
       if (tram == 0 && chuc == 0 && donvi == 0) return "";
 
